@@ -238,8 +238,8 @@ namespace MuD
     {
       int i = 0;
       // The common length is the run of equal bytes from each read point. The run is bounded by
-      // the data both streams hold.
-      while (fs0.has(i) && fs1.has(i) && fs0.rat(i) == fs1.rat(i))
+      // the data both streams hold: rat(i) needs i + 1 bytes.
+      while (fs0.has(i + 1) && fs1.has(i + 1) && fs0.rat(i) == fs1.rat(i))
       {
         i++;
 
@@ -266,7 +266,7 @@ namespace MuD
       if (ao.Length < bego + len)
         return -3;
 
-      if (_end < _i + len)
+      if (!has(len))
         return -2;
 
       int j;
