@@ -75,7 +75,7 @@ namespace MuD {
 				ShareFileClient       shafil = dirtorf.GetFileClient(lastpart(_path));  // where _path is a file we read
 				_getStream = new AzureStream(shafil, false);   // _getStream
 			} catch (Exception) {
-				throw new Exception(_path + ": open (write) fail");
+				throw new Exception(_path + ": open (read) fail");
 			}
 			return _getStream;
 		}
