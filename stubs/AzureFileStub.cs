@@ -1,4 +1,4 @@
-// A stand-in for the Azure file service, for tests and tries here: it answers, on 127.0.0.1 at the
+// A stand-in for the Azure file service, for the tests and local tries: it answers, on 127.0.0.1 at the
 // port given as the first argument, the REST calls that Azure.Storage.Files.Shares makes for
 // StorageConnectorMicrosoft, on URLs /ACCOUNT/SHARE/path..., and keeps shares, folders and files
 // in memory. It checks no signature and has no leases, metadata or SMB properties.
