@@ -82,7 +82,7 @@ namespace AzureFileStub {
 					fail(res, 404, "ResourceNotFound");
 					return;
 				}
-				Match m = Regex.Match(req.Headers["x-ms-range"] ?? req.Headers["Range"] ?? "", @"bytes=(\d+)-(\d+)");
+				Match m = range(req);
 				int from = int.Parse(m.Groups[1].Value), to = int.Parse(m.Groups[2].Value);
 				if (to >= node._data.Length) {
 					fail(res, 416, "InvalidRange");
@@ -139,7 +139,7 @@ namespace AzureFileStub {
 
 		private void download(HttpListenerRequest req, HttpListenerResponse res, Node node) {
 			long from = 0, to = node._data.Length - 1;
-			Match m = Regex.Match(req.Headers["x-ms-range"] ?? req.Headers["Range"] ?? "", @"bytes=(\d+)-(\d*)");
+			Match m = range(req);
 			if (m.Success) {
 				from = long.Parse(m.Groups[1].Value);
 				if (m.Groups[2].Value != "") {
@@ -154,6 +154,11 @@ namespace AzureFileStub {
 			if (req.HttpMethod != "HEAD" && to >= from) {
 				res.OutputStream.Write(node._data, (int) from, (int) (to - from + 1));
 			}
+		}
+
+		// The byte range that the package sends in x-ms-range (or Range): "bytes=FROM-TO", TO may be left out
+		private static Match range(HttpListenerRequest req) {
+			return Regex.Match(req.Headers["x-ms-range"] ?? req.Headers["Range"] ?? "", @"bytes=(\d+)-(\d*)");
 		}
 
 		private static void ok(HttpListenerResponse res, int status, Node node) {
