@@ -179,7 +179,7 @@ namespace MuD {
 				ShareFileClient file = _dir.GetFileClient(justFil);
 
 				ShareFileDownloadInfo download = file.Download();
-				using (FileStream stream = File.OpenWrite(localDirFile)) {
+				using (FileStream stream = File.Create(localDirFile)) {
 					download.Content.CopyTo(stream);
 				}
 			} catch (Exception e) {

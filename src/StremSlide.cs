@@ -277,10 +277,10 @@ namespace MuD
       byte b0 = ao[bego];
       while (i <= iend)
       {
-        // IndexOf searches up to the array's end, past _end, so the bound check after it is
+        // IndexOf searches up to the array's end, past iend, so the bound check after it is
         // needed.
         i = Array.IndexOf<byte>(_con, b0, i);
-        if (i < 0 || i + len > _end)
+        if (i < 0 || i > iend)
           return -1;
 
         // Now i is a candidate start position.
