@@ -55,9 +55,9 @@ namespace MuD {
 		protected override Stream initPutStream() {
 			try {
 				getShare();  // ShareClient _share
-				ShareDirectoryClient dirtorf = ensureDirectoryClient(_path);  // won't throw!
-				ShareFileClient       shafil = dirtorf.GetFileClient(lastpart(_path));  // where _path is a file we startWrite()
-				_putStream = new AzureStream(shafil, true);   // _putStream
+				ShareDirectoryClient dir = ensureDirectoryClient(_path);  // won't throw!
+				ShareFileClient       file = dir.GetFileClient(lastpart(_path));  // where _path is a file we startWrite()
+				_putStream = new AzureStream(file, true);   // _putStream
 			} catch (Exception) {
 				throw new Exception(_path + ": open (write) fail");
 			}
@@ -71,9 +71,9 @@ namespace MuD {
 		protected override Stream initGetStream() {
 			try {
 				// This also creates missing parent folders before a read.
-				ShareDirectoryClient dirtorf = ensureDirectoryClient(_path);  // won't throw!
-				ShareFileClient       shafil = dirtorf.GetFileClient(lastpart(_path));  // where _path is a file we read
-				_getStream = new AzureStream(shafil, false);   // _getStream
+				ShareDirectoryClient dir = ensureDirectoryClient(_path);  // won't throw!
+				ShareFileClient       file = dir.GetFileClient(lastpart(_path));  // where _path is a file we read
+				_getStream = new AzureStream(file, false);   // _getStream
 			} catch (Exception) {
 				throw new Exception(_path + ": open (read) fail");
 			}
@@ -87,8 +87,8 @@ namespace MuD {
 				getDirectoryClient();
 				foreach (ShareFileItem item in _dir.GetFilesAndDirectories()) {
 					if (item.IsDirectory) {
-						ShareDirectoryClient _subd = _dir.GetSubdirectoryClient(item.Name);
-						ShareDirectoryProperties props = _subd.GetProperties();
+						ShareDirectoryClient subd = _dir.GetSubdirectoryClient(item.Name);
+						ShareDirectoryProperties props = subd.GetProperties();
 						// Directories get a trailing "/" and length -1 so they can be told apart
 						// from files.
 						dirs.Add(new FordInfo(item.Name + "/", -1, props.LastModified.DateTime));
@@ -140,13 +140,13 @@ namespace MuD {
 		private void TestUpload(string localDirFile) {
 			string justFil = lastpart(localDirFile);
 			try {
-				ShareDirectoryClient dirtorf = ensureDirectoryClient(_path);
-				ShareFileClient       shafil = dirtorf.GetFileClient(justFil);
+				ShareDirectoryClient dir = ensureDirectoryClient(_path);
+				ShareFileClient       file = dir.GetFileClient(justFil);
 				using (FileStream stream = File.OpenRead(localDirFile)) {
 					// A share file must be created at its full size before a range can be uploaded
 					// into it.
-					shafil.Create(stream.Length);
-					shafil.UploadRange(new HttpRange(0, stream.Length), stream);
+					file.Create(stream.Length);
+					file.UploadRange(new HttpRange(0, stream.Length), stream);
 				}
 			} catch (Exception e) {
 				Console.Error.WriteLine("threw " + e);
@@ -210,18 +210,18 @@ namespace MuD {
 		/// GetFileClient.
 		/// </summary>
 		private ShareDirectoryClient ensureDirectoryClient(string path) {
-			ShareDirectoryClient _ret = null;
+			ShareDirectoryClient ret = null;
 			
 			try {
 				int i = 0;
 				while (i >= 0 && i < path.Length) {
 					i = path.IndexOf('/', i);
 					if (i >= 0) {
-						_ret = _share.GetDirectoryClient(path.Substring(0, i++));
-						_ret.CreateIfNotExists();
+						ret = _share.GetDirectoryClient(path.Substring(0, i++));
+						ret.CreateIfNotExists();
 					}
 				}
-				return _ret;
+				return ret;
 			} catch (Exception e) {
 				Console.Error.WriteLine("ensureDirectoryClient threw " + e);
 				return null;
