@@ -18,7 +18,7 @@ namespace MuD
     private StreamWriter _logger = null;
     public string _dbid_;
 
-    public void setLogger(System.IO.StreamWriter logger)
+    public void setLogger(StreamWriter logger)
     {
       _logger = logger;
     }
@@ -142,9 +142,8 @@ namespace MuD
     private int readsome()
     {
       prunif();
-      int z;
       // Fills the rest of the fixed 32768-byte buffer. A read of zero or fewer bytes marks EOF.
-      int r = _strread.Read(_con, _end, z = 32768 - _end);
+      int r = _strread.Read(_con, _end, 32768 - _end);
       if (r <= 0)
         _atEOF = true;
 
